@@ -267,7 +267,7 @@ namespace IJCADStartup
                     {
                         // The whole value is lowercased before the folder is replaced, so the
                         // title-casing that follows decides the final letter case of every path.
-                        value = value.ToLower().Replace(srcDir.ToLower(), DirName);
+                        value = value.ToLower().Replace(srcDir.ToLower() + "\\", DirName + "\\");
                         value = removeExtendcmd(value);
                         value = titl.ToTitleCase(value);
                         key.SetValue(name, value, kind);
@@ -283,7 +283,7 @@ namespace IJCADStartup
 
                     if (value.ToLower().Contains(srcEnv.ToLower() + "\\"))
                     {
-                        value = value.ToLower().Replace(srcEnv.ToLower(), EnvName);
+                        value = value.ToLower().Replace(srcEnv.ToLower() + "\\", EnvName + "\\");
                         value = removeExtendcmd(value);
                         value = titl.ToTitleCase(value);
                         key.SetValue(name, value, kind);
