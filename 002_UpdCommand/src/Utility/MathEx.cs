@@ -51,12 +51,12 @@ namespace UpdCommand.Utility
         /// <param name="point1"></param>
         /// <param name="point2"></param>
         /// <returns></returns>
-        public static bool IsEqual(Point3d point1, Point3d point2)
+        public static bool IsEqual(this Point3d point1, Point3d point2)
         {
             return point1.IsEqualTo(point2, new Tolerance(EpsValue, EpsValue));
         }
 
-        public static bool IsEqual(Vector3d vect1, Vector3d vec2)
+        public static bool IsEqual(this Vector3d vect1, Vector3d vec2)
         {
             return vect1.IsEqualTo(vec2, new Tolerance(EpsValue, EpsValue));
         }
@@ -67,7 +67,7 @@ namespace UpdCommand.Utility
         /// <param name="value1"></param>
         /// <param name="value2"></param>
         /// <returns></returns>
-        public static bool OrMore(double value1, double value2)
+        public static bool OrMore(this double value1, double value2)
         {
             // The tolerance band counts as equal, so OrMore(1.000004, 1.00001) is true even though
             // the first value is smaller.
@@ -80,7 +80,7 @@ namespace UpdCommand.Utility
         /// <param name="value1"></param>
         /// <param name="value2"></param>
         /// <returns></returns>
-        public static bool OrLess(double value1, double value2)
+        public static bool OrLess(this double value1, double value2)
         {
             return IsEqual(value1, value2) || value1 < value2;
         }
@@ -333,6 +333,37 @@ namespace UpdCommand.Utility
         public static double NormalizeAngle(double val)
         {
             return (NormalizeLoopRange(val, 0, (2.0D * Math.PI)));
+        }
+
+        /// <summary>
+        /// ラジアンを度分の文字列に変換 (分は小数点以下 dec 桁で四捨五入)
+        /// </summary>
+        /// <param name="radians"></param>
+        /// <param name="dec"></param>
+        /// <returns></returns>
+        public static string RadiansToDegreesMinutes(double radians, int dec)
+        {
+            double degrees = radians * 180.0 / Math.PI;
+            double whole = Math.Floor(degrees);
+            double minutes = Math.Round((degrees - whole) * 60.0, dec);
+            if (minutes >= 60)
+            {
+                // 四捨五入で60分になったら次の度に繰り上げる
+                whole += 1;
+                minutes -= 60;
+            }
+            return string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}°{1}'", whole, minutes);
+        }
+
+        /// <summary>
+        /// ラジアンをグラードに変換 (小数点以下 dec 桁で四捨五入)
+        /// </summary>
+        /// <param name="radians"></param>
+        /// <param name="dec"></param>
+        /// <returns></returns>
+        public static double RadiansToGradians(double radians, int dec)
+        {
+            return Math.Round(radians * 200.0 / Math.PI, dec);
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 using Itjp.Ijcad.ApplicationServices.Core;
 using System.Windows.Forms;
+using Application = Itjp.Ijcad.ApplicationServices.Core.Application;
 
 #pragma warning disable CS1591 // XML コメントがないパブリック型またはメンバーの警告を非表示にする
 namespace UpdCommand.Utility

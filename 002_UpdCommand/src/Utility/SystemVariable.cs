@@ -2,7 +2,8 @@ using Itjp.Ijcad.ApplicationServices.Core;
 using Itjp.Ijcad.Geometry;
 using Itjp.Ijcad.Runtime;
 using System;
-using static UpdCommand.Helpers.DoubleHelper;
+using Exception = System.Exception;
+using static UpdCommand.Utility.MathEx;
 
 #pragma warning disable CS1591 // XML コメントがないパブリック型またはメンバーの警告を非表示にする
 namespace UpdCommand.Utility

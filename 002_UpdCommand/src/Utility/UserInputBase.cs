@@ -2,8 +2,6 @@ using Itjp.Ijcad.ApplicationServices.Core;
 using Itjp.Ijcad.Colors;
 using Itjp.Ijcad.EditorInput;
 using Itjp.Ijcad.Geometry;
-using Itjp.Ijcad.Plotting;
-using Itjp.Ijcad.Windows;
 
 #pragma warning disable PC_P002
 #pragma warning disable CS1591 // XML コメントがないパブリック型またはメンバーの警告を非表示にする

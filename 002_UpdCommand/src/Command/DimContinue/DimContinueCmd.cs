@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows;
 using Itjp.Ijcad.ApplicationServices;
 using Itjp.Ijcad.DatabaseServices;
-using Itjp.Ijcad.DatabaseServices.Symbols;
 using Itjp.Ijcad.EditorInput;
 using Itjp.Ijcad.GraphicsInterface;
 using Itjp.Ijcad.Geometry;
@@ -278,13 +277,13 @@ namespace UpdCommand.Command.DimContinue
                                                     break;
                                                 //case 角度/分/秒:
                                                 case 1:
-                                                    WriteMessage(DCOResources.CM_DimensionText, DoubleHelper.RadiansToDegreesMinutes(dimMeasurement, dimAdec));
-                                                    _userOutput?.AppendMessageDimensionText(string.Format(DCOResources.CM_DimensionText, DoubleHelper.RadiansToDegreesMinutes(dimMeasurement, dimAdec)));
+                                                    WriteMessage(DCOResources.CM_DimensionText, MathEx.RadiansToDegreesMinutes(dimMeasurement, dimAdec));
+                                                    _userOutput?.AppendMessageDimensionText(string.Format(DCOResources.CM_DimensionText, MathEx.RadiansToDegreesMinutes(dimMeasurement, dimAdec)));
                                                     break;
                                                 //case 十進位度:
                                                 case 2:
-                                                    WriteMessage(DCOResources.CM_DimensionText, DoubleHelper.RadiansToGradians(dimNew.Measurement, dimAdec) + "g");
-                                                    _userOutput?.AppendMessageDimensionText(string.Format(DCOResources.CM_DimensionText, DoubleHelper.RadiansToGradians(dimNew.Measurement, dimAdec) + "g"));
+                                                    WriteMessage(DCOResources.CM_DimensionText, MathEx.RadiansToGradians(dimNew.Measurement, dimAdec) + "g");
+                                                    _userOutput?.AppendMessageDimensionText(string.Format(DCOResources.CM_DimensionText, MathEx.RadiansToGradians(dimNew.Measurement, dimAdec) + "g"));
                                                     break;
                                                 //case 弳:
                                                 case 3:
@@ -424,7 +423,7 @@ namespace UpdCommand.Command.DimContinue
         /// </summary>
         private bool CheckUcsAligned(Entity ent)
         {
-            if (!DoubleHelper.IsEqual(ent.Ecs.CoordinateSystem3d.Zaxis.GetAngleTo(CoordConverter.UcsZAxis()), 0))
+            if (!MathEx.IsEqual(ent.Ecs.CoordinateSystem3d.Zaxis.GetAngleTo(CoordConverter.UcsZAxis()), 0))
             {
                 WriteMessage(DCOResources.CM_M4);
                 _userOutput?.AppendMessageCm4(DCOResources.CM_M4);
@@ -496,7 +495,7 @@ namespace UpdCommand.Command.DimContinue
         /// </summary>
         internal double GetHorizontalRotation(double ocsRot)
         {
-            ocsRot = DoubleHelper.NormalizeAngle(ocsRot);
+            ocsRot = MathEx.NormalizeAngle(ocsRot);
 
             var horiAngle = ocsRot != 0 ? 2 * Math.PI - ocsRot : 0;
 
@@ -520,7 +519,7 @@ namespace UpdCommand.Command.DimContinue
         {
             // This is the UCS X axis expressed as an OCS rotation about the UCS Z axis,
             // normalized. It feeds HorizontalRotation.
-            var rot = DoubleHelper.NormalizeAngle(CoordConverter.WcsVecToOcsRot(
+            var rot = MathEx.NormalizeAngle(CoordConverter.WcsVecToOcsRot(
                 CoordConverter.UcsZAxis(), Util.Editor().CurrentUserCoordinateSystem.CoordinateSystem3d.Xaxis));
 
             using (var rotDim = rotDimRoot.Clone() as RotatedDimension)
@@ -596,7 +595,7 @@ namespace UpdCommand.Command.DimContinue
         /// </summary>
         private PromptResult DrawRotDim(AlignedDimension aliDimRoot, Point3d pt, out Dimension dimNew, out Point3d lastPoint)
         {
-            var rot = DoubleHelper.NormalizeAngle(CoordConverter.WcsVecToOcsRot(
+            var rot = MathEx.NormalizeAngle(CoordConverter.WcsVecToOcsRot(
                 CoordConverter.UcsZAxis(), Util.Editor().CurrentUserCoordinateSystem.CoordinateSystem3d.Xaxis));
 
             using (var aliDim = aliDimRoot.Clone() as AlignedDimension)
@@ -663,7 +662,7 @@ namespace UpdCommand.Command.DimContinue
         /// </summary>
         private PromptResult DrawAngDim(Point3AngularDimension angDimRoot, Point3d pt, out Dimension dimNew, out Point3d lastPoint)
         {
-            var rot = DoubleHelper.NormalizeAngle(CoordConverter.WcsVecToOcsRot(
+            var rot = MathEx.NormalizeAngle(CoordConverter.WcsVecToOcsRot(
                 CoordConverter.UcsZAxis(), Util.Editor().CurrentUserCoordinateSystem.CoordinateSystem3d.Xaxis));
 
             using (var ptAngDim = angDimRoot.Clone() as Point3AngularDimension)
@@ -733,7 +732,7 @@ namespace UpdCommand.Command.DimContinue
         /// </summary>
         private PromptResult DrawAngDim(LineAngularDimension2 angDimRoot, Point3d pt, out Dimension dimNew, out Point3d lastPoint)
         {
-            var rot = DoubleHelper.NormalizeAngle(CoordConverter.WcsVecToOcsRot(
+            var rot = MathEx.NormalizeAngle(CoordConverter.WcsVecToOcsRot(
                 CoordConverter.UcsZAxis(), Util.Editor().CurrentUserCoordinateSystem.CoordinateSystem3d.Xaxis));
 
             using (var lineAngDim = angDimRoot.Clone() as LineAngularDimension2)
@@ -897,7 +896,7 @@ namespace UpdCommand.Command.DimContinue
         /// </summary>
         private PromptResult DrawOrdDim(OrdinateDimension ordDimRoot, out Dimension dimNew, out Point3d lastPoint)
         {
-            var rot = DoubleHelper.NormalizeAngle(CoordConverter.WcsVecToOcsRot(
+            var rot = MathEx.NormalizeAngle(CoordConverter.WcsVecToOcsRot(
                 CoordConverter.UcsZAxis(), Util.Editor().CurrentUserCoordinateSystem.CoordinateSystem3d.Xaxis));
             using (var clone = ordDimRoot.Clone() as OrdinateDimension)
             {

@@ -4,7 +4,7 @@ using Itjp.Ijcad.EditorInput;
 using Itjp.Ijcad.Geometry;
 using Itjp.Ijcad.GraphicsInterface;
 using UpdCommand.Utility;
-using UpdCommand.Utility.PointDrawJigN;
+using static UpdCommand.Utility.PointDrawJigN;
 using Math = System.Math;
 
 namespace UpdCommand.Command.DimContinue

@@ -592,7 +592,7 @@ namespace UpdCommand.Command.DimLinear
                 if (closeP.Length >= 2)
                 {
                     var d0 = closeP[0].Point.DistanceTo(closeP[1].Point);
-                    if (DoubleHelper.More(dist, d0))
+                    if (MathEx.More(dist, d0))
                     {
                         ind = i;
                         dist = d0;
@@ -670,7 +670,7 @@ namespace UpdCommand.Command.DimLinear
                     {
                         var newLine = new LineSegment3d(pLine.GetPoint3dAt(i), pLine.GetPoint3dAt(i + 1 >= pLine.NumberOfVertices ? 0 : i + 1));
                         var closestPoint = newLine.GetClosestPointTo(ptW).Point;
-                        if (DoubleHelper.IsZero(closestPoint.DistanceTo(ptW)))
+                        if (MathEx.IsZero(closestPoint.DistanceTo(ptW)))
                         {
                             // Indices are stored 1-based, so the value is the segment's end
                             // vertex. CreateHighlightLines subtracts 1 to get the start vertex.
@@ -687,7 +687,7 @@ namespace UpdCommand.Command.DimLinear
                     {
                         var newLine = new LineSegment3d(pLine.GetPoint3dAt(i), pLine.GetPoint3dAt(i + 1));
                         var closestPoint = newLine.GetClosestPointTo(ptW).Point;
-                        if (DoubleHelper.IsZero(closestPoint.DistanceTo(ptW)))
+                        if (MathEx.IsZero(closestPoint.DistanceTo(ptW)))
                         {
                             arrayIndex.Add(i + 1);
                         }
@@ -1052,7 +1052,7 @@ namespace UpdCommand.Command.DimLinear
         internal bool CheckIfPointOnCurve(Curve line, Point3d pt)
         {
             var ptW = pt;
-            return DoubleHelper.IsZero(line.GetClosestPointTo(ptW, false).DistanceTo(ptW));
+            return MathEx.IsZero(line.GetClosestPointTo(ptW, false).DistanceTo(ptW));
         }
 
         private Curve3d GetCurve3d(Entity entity)
@@ -1255,7 +1255,7 @@ namespace UpdCommand.Command.DimLinear
             var a1 = a % Math.PI;
             var b1 = b % Math.PI;
 
-            if (DoubleHelper.IsEqual(a1, b1))
+            if (MathEx.IsEqual(a1, b1))
             {
                 return true;
             }
@@ -1299,7 +1299,7 @@ namespace UpdCommand.Command.DimLinear
                         PointOnCurve3d pt1 = lineZ.GetClosestPointTo(dragPt);
                         var dist = (pt1.Point - dragPt).Length;
 
-                        if (DoubleHelper.Less(dist, snapDist))
+                        if (MathEx.Less(dist, snapDist))
                         {
                             snapDist = dist;
                             dragPtRes = pt1.Point;
@@ -1307,14 +1307,14 @@ namespace UpdCommand.Command.DimLinear
                     }
                 }
             }
-            var screenSize = SystemVariable.GetValue("SCREENSIZE");
+            var screenSize = (Point2d)SystemVariable.GetValue("SCREENSIZE");
             double screenY = screenSize.Y;
             var viewSize = SystemVariable.GetDouble("VIEWSIZE");
             int aperture = SystemVariable.GetInt("APERTURE");
             // The snap limit is the pick aperture in pixels converted to drawing units. Example:
             // VIEWSIZE 100, APERTURE 10 and a screen height of 500 give ceil(2) = 2 units.
             var limitDist = Math.Ceiling(viewSize * aperture / screenY);
-            if (DoubleHelper.More(snapDist, limitDist))
+            if (MathEx.More(snapDist, limitDist))
             {
                 dragPtRes = dragPt;
             }
@@ -1410,7 +1410,7 @@ namespace UpdCommand.Command.DimLinear
         {
             var x = nearP.X - circle.Center.X;
             var y = nearP.Y - circle.Center.Y;
-            return DoubleHelper.NormalizeAngle(Math.Atan2(y, x));
+            return MathEx.NormalizeAngle(Math.Atan2(y, x));
         }
 
         internal OsnapPointRef GetPointRef(Transaction trans, InputPointCtx inputPoint)
@@ -1710,7 +1710,7 @@ namespace UpdCommand.Command.DimLinear
                 {
                     var ptOnCurve = lineP.GetClosestPointTo(pt, true).Point;
                     var dist = pt.DistanceTo(ptOnCurve);
-                    if (DoubleHelper.Less(dist, distMin))
+                    if (MathEx.Less(dist, distMin))
                     {
                         Vector3d xAxis = CoordConverter.UcsToWcs().CoordinateSystem3d.Xaxis;
                         ang = xAxis.GetAngleTo(lineP.Direction, CoordConverter.UcsZAxis());
@@ -1743,7 +1743,7 @@ namespace UpdCommand.Command.DimLinear
                                 // multiple of 90 degrees are highlighted. The modulo result can
                                 // land near PI/2 from rounding, so both 0 and PI/2 are accepted.
                                 var diff = (Math.Abs(ang - angNearest)) % (Math.PI / 2);
-                                if ((DoubleHelper.IsEqual(diff, 0) || DoubleHelper.IsEqual(diff, Math.PI / 2)) && orthoMode == 0)
+                                if ((MathEx.IsEqual(diff, 0) || MathEx.IsEqual(diff, Math.PI / 2)) && orthoMode == 0)
                                 {
                                     if (_highlightedIds.Contains(id))
                                     {
@@ -1881,7 +1881,7 @@ namespace UpdCommand.Command.DimLinear
                 Point2 = Center - localDir;
                 // When the rotation is above 90 degrees and ANGDIR is off, the points are swapped.
                 // This keeps the extension point order consistent as the rotation turns.
-                if (DoubleHelper.OrLess(DoubleHelper.NormalizeAngle(rotation), Math.PI / 2) || 
+                if (MathEx.OrLess(MathEx.NormalizeAngle(rotation), Math.PI / 2) || 
                     SystemVariable.GetBool("ANGDIR"))
                 {
                     return;
