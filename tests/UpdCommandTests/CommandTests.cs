@@ -149,17 +149,18 @@ namespace UpdCommandTests
         }
 
         [Theory]
-        [InlineData(0, "0")]
-        [InlineData(1, "DL")]
-        public void DimContinueModeTakesLayerOfBaseOrCurrent(int mode, string layer)
+        [InlineData(0, "0", 2)]
+        [InlineData(1, "DL", 4)]
+        public void DimContinueModeTakesStyleAndLayerOfBaseOrCurrent(int mode, string layer, int dimdec)
         {
             var (_, entities) = Run(
                 "SETVAR\nDIMLAYER\nDL\n" +
                 "IJDIMLINEAR\n0,0\n100,0\n50,20\n" +
-                "SETVAR\nDIMLAYER\n.\nSETVAR\nDIMCONTINUEMODE\n" + mode + "\n" +
+                "SETVAR\nDIMLAYER\n.\nSETVAR\nDIMDEC\n2\nSETVAR\nDIMCONTINUEMODE\n" + mode + "\n" +
                 "IJDIMCONTINUE\n100,20\n150,0\n\n\n");
             Assert.Equal("DL", entities[0].Layer);
             Assert.Equal(layer, entities[1].Layer);
+            Assert.Equal(dimdec, ((Dimension)entities[1]).Dimdec);
         }
 
         [Fact]
