@@ -183,10 +183,6 @@ namespace Itjp.Ijcad.Geometry
             r[15] = 1;
             return new Matrix3d(r, true);
         }
-
-        public static Matrix3d AlignCoordinateSystem(Point3d fromOrigin, Vector3d fromXAxis, Vector3d fromYAxis,
-            Vector3d fromZAxis, Point3d toOrigin, Vector3d toXAxis, Vector3d toYAxis, Vector3d toZAxis) =>
-            FromAxes(toOrigin, toXAxis, toYAxis, toZAxis) * FromAxes(fromOrigin, fromXAxis, fromYAxis, fromZAxis).Inverse();
     }
 
     public struct CoordinateSystem3d
