@@ -175,5 +175,18 @@ namespace UpdCommandTests
             Assert.Equal(new List<double> { 100 }, Measurements(entities));
             Assert.Equal(2, entities.Count);
         }
+
+        [Fact]
+        public void MathExRoundsNegativesAndTakesVerticalLinesAsParallel()
+        {
+            var mathEx = Type.GetType("UpdCommand.Utility.MathEx, UpdCommand", true);
+            object Call(string name, params object[] args) =>
+                mathEx.GetMethod(name, args.Select(a => a.GetType()).ToArray()).Invoke(null, args);
+            Assert.Equal(-2, Call("Round", -1.7));
+            Assert.Equal(-1, Call("Round", -1.2));
+            Assert.Equal(2, Call("Round", 1.5));
+            Assert.Equal(true, Call("IsParallel", 1.0, 0.0, 2.0, 0.0));
+            Assert.Equal(false, Call("IsParallel", 1.0, 0.0, 0.0, 1.0));
+        }
     }
 }

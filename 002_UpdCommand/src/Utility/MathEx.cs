@@ -151,10 +151,10 @@ namespace UpdCommand.Utility
         /// <returns></returns>
         public static int Round(double value)
         {
-            int Value1 = (int)value;
+            // Floor, not truncation toward zero, so negative input rounds half-up as well:
+            // Round(-1.7) gives -2 because -1.7 - (-2) = 0.3 < 0.5.
+            int Value1 = (int)Math.Floor(value);
 
-            // This truncates toward zero, so for negative input the result is not half-up:
-            // Round(-1.2) gives 0 because -1.2 - (-1) = -0.2 < 0.5.
             if (value - Value1 < 0.5)
             {
                 return Value1;
@@ -207,14 +207,14 @@ namespace UpdCommand.Utility
         public static bool IsParallel(double a1, double b1, double a2, double b2)
         {
             // The lines are parallel when a1*b2 == a2*b1. When both b are near zero, both lines
-            // are vertical and only a is compared.
+            // are vertical and so parallel, whatever their a.
             if (!IsZero(b1) || !IsZero(b2))
             {
                 return IsEqual(a1 * b2, a2 * b1);
             }
             else
             {
-                return IsEqual(a1, a2);
+                return true;
             }
         }
 
@@ -322,9 +322,10 @@ namespace UpdCommand.Utility
             }
             else if (val < min)
             {
-                // With the range [0, 2π) this maps -1 to 2π - 1. A negative value that is an exact
-                // multiple of the span returns max.
-                return (max - ((min - val) % (max - min)));
+                // With the range [0, 2π) this maps -1 to 2π - 1. A value below min by an exact
+                // multiple of the span maps to min, not to max.
+                double rest = (min - val) % (max - min);
+                return (rest == 0 ? min : (max - rest));
             }
 
             return (val);

@@ -51,9 +51,8 @@ namespace UpdCommand.Utility
             /// <returns></returns>
             public static bool Show(string question)
             {
-                // This uses the error icon even though the dialog asks a question. Only Yes
-                // returns true; No or closing the dialog returns false.
-                return MessageBox.Show(question, Title, MessageBoxButtons.YesNo, MessageBoxIcon.Error) == DialogResult.Yes;
+                // Only Yes returns true; No or closing the dialog returns false.
+                return MessageBox.Show(question, Title, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
             }
             
             public static bool Show(string question, string title, MessageBoxIcon icon)

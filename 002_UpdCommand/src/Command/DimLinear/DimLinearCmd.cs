@@ -964,6 +964,7 @@ namespace UpdCommand.Command.DimLinear
                     var res = DrawRotDim(rotDim0, pickPoint, out var rotDim, out var lastPoint);
                     if (res == null || res.Status != PromptStatus.OK)
                     {
+                        rotDim.Dispose();
                         return;
                     }
                     var lastMeasurement = rotDim.Measurement;
@@ -1666,7 +1667,7 @@ namespace UpdCommand.Command.DimLinear
                         // so that the stored Rotation is relative to the dimension's own
                         // horizontal.
                         _rotDim.Rotation = ang + Math.PI / 2 - _rotDim.HorizontalRotation;
-                        _xLinePoints.Rotation = ang + Math.PI / 2 + _rotDim.HorizontalRotation;
+                        _xLinePoints.Rotation = _rotDim.Rotation + _rotDim.HorizontalRotation;
                     }
                     else 
                     {
