@@ -41,8 +41,8 @@ namespace IJCADStartup
                 string fileName = string.Format("IJCADSetup-{0:yyyyMMddTHHmmss}.log", DateTime.Now);
                 string filePath = Path.Combine(Path.GetTempPath(), fileName);
 
-                // Create log file
-                writer = new StreamWriter(filePath, true, System.Text.Encoding.Default);
+                // Create log file; each line is flushed, so a failure keeps what came before it
+                writer = new StreamWriter(filePath, true, System.Text.Encoding.Default) { AutoFlush = true };
                 Console.SetOut(writer);
             }
             Console.WriteLine("IJCADSetup:開始 {0}", DateTime.Now);
@@ -111,7 +111,7 @@ namespace IJCADStartup
             string subdir = "Subscription";
 
             // Exe directory
-            DirName = Directory.GetCurrentDirectory();
+            DirName = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
             // Registry directory
             EnvName = DirName.Replace(@"C:\Program Files", "%PROGRAMFILES%");
@@ -172,9 +172,12 @@ namespace IJCADStartup
 
             // Check subscription
             string subkey = string.Join("\\", "SOFTWARE", "GaltaTro", AppName, VerName, "ja-jp", "Profiles", "<<Unnamed Profile>>", "General");
-            // CreateSubKey opens the profile key and creates it if absent, so GetValue never runs
-            // on a null key.
-            string gcad = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(subkey).GetValue("GCAD", "") as string;
+            // The profile key is only read, then closed; a missing key reads as an empty GCAD.
+            string gcad;
+            using (RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(subkey))
+            {
+                gcad = null == key ? "" : key.GetValue("GCAD", "") as string;
+            }
             // A perpetual install needs rewriting as soon as any GCAD search path mentions the
             // subscription folder; a missing GCAD value reads as empty and never matches.
             if (!Subscription && gcad.ToLower().Contains(subdir.ToLower()))
@@ -233,7 +236,10 @@ namespace IJCADStartup
             // covered before this key's own values.
             foreach (string name in key.GetSubKeyNames())
             {
-                fixIJCAD(key.OpenSubKey(name, true));
+                using (RegistryKey sub = key.OpenSubKey(name, true))
+                {
+                    fixIJCAD(sub);
+                }
             }
 
             int changecnt = 0;

@@ -10,9 +10,9 @@ using Xunit;
 namespace StartupTests
 {
     /// <summary>
-    /// Runs Program's own private code in a folder named like an install, with the profile seeded
-    /// in the registry. One class, so the tests run one at a time: they share Program's static
-    /// state, the current directory, Console.Out and the registry.
+    /// Runs Program's own private code from a copy of the exe in a folder named like an install,
+    /// with the profile seeded in the registry. One class, so the tests run one at a time: they
+    /// share the current directory, Console.Out and the registry.
     /// </summary>
     public class ProgramTests : IDisposable
     {
@@ -20,7 +20,8 @@ namespace StartupTests
         const string Key = Product + @"\R99\ja-jp";
         const string General = @"Profiles\<<Unnamed Profile>>\General";
 
-        static readonly Type program = Type.GetType("IJCADStartup.Program, IJCADStartup", true);
+        static readonly string built = Type.GetType("IJCADStartup.Program, IJCADStartup", true).Assembly.Location;
+        Type program;
         readonly string root = Path.Combine(Path.GetTempPath(), "StartupTests");
         readonly string oldDir = Directory.GetCurrentDirectory();
         readonly TextWriter oldOut = Console.Out;
@@ -57,11 +58,18 @@ namespace StartupTests
             }
         }
 
-        // Calls the private method in <temp>/StartupTests/<folder> and returns what it printed.
+        // Calls the private method of the exe in <temp>/StartupTests/<folder>, started from another
+        // working folder, and returns what it printed.
         string Run(string folder, string method, params object[] args)
         {
-            Directory.CreateDirectory(Path.Combine(root, folder));
-            Directory.SetCurrentDirectory(Path.Combine(root, folder));
+            string exe = Path.Combine(root, folder, Path.GetFileName(built));
+            if (!File.Exists(exe))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(exe));
+                File.Copy(built, exe);
+            }
+            program = Assembly.LoadFile(exe).GetType("IJCADStartup.Program", true);
+            Directory.SetCurrentDirectory(root);
             var output = new StringWriter();
             Console.SetOut(output);
             MethodInfo info = program.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static, null, args.Select(a => a.GetType()).ToArray(), null);
@@ -70,7 +78,7 @@ namespace StartupTests
             return output.ToString();
         }
 
-        static object Get(string property) => program.GetProperty(property).GetValue(null);
+        object Get(string property) => program.GetProperty(property).GetValue(null);
 
         // A registered path inside the install folder, written as the program matches it.
         string Inside(string folder, string name) => Path.Combine(root, folder) + "\\" + name;
