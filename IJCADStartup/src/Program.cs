@@ -174,7 +174,7 @@ namespace IJCADStartup
             string subkey = string.Join("\\", "SOFTWARE", "GaltaTro", AppName, VerName, "ja-jp", "Profiles", "<<Unnamed Profile>>", "General");
             // The profile key is only read, then closed; a missing key reads as an empty GCAD.
             string gcad;
-            using (RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(subkey))
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(subkey))
             {
                 gcad = null == key ? "" : key.GetValue("GCAD", "") as string;
             }
@@ -243,7 +243,7 @@ namespace IJCADStartup
             }
 
             int changecnt = 0;
-            TextInfo titl = new CultureInfo("en-US", false).TextInfo;
+            TextInfo textInfo = new CultureInfo("en-US", false).TextInfo;
             string srcDir = "";
             string srcEnv = "";
             if (Subscription)
@@ -275,7 +275,7 @@ namespace IJCADStartup
                         // title-casing that follows decides the final letter case of every path.
                         value = value.ToLower().Replace(srcDir.ToLower() + "\\", DirName + "\\");
                         value = removeExtendcmd(value);
-                        value = titl.ToTitleCase(value);
+                        value = textInfo.ToTitleCase(value);
                         key.SetValue(name, value, kind);
                         ++changecnt;
                         Console.WriteLine("IJCADSetup:Str   名前 {0} 値 {1}", name, value);
@@ -291,7 +291,7 @@ namespace IJCADStartup
                     {
                         value = value.ToLower().Replace(srcEnv.ToLower() + "\\", EnvName + "\\");
                         value = removeExtendcmd(value);
-                        value = titl.ToTitleCase(value);
+                        value = textInfo.ToTitleCase(value);
                         key.SetValue(name, value, kind);
                         ++changecnt;
                         Console.WriteLine("IJCADSetup:ExStr 名前 {0} 値 {1}", name, value);
