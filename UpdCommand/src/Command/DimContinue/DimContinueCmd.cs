@@ -8,6 +8,7 @@ using Itjp.Ijcad.GraphicsInterface;
 using Itjp.Ijcad.Geometry;
 using Itjp.Ijcad.Runtime;
 using UpdCommand.Command.DimLinear;
+using UpdCommand.Enum;
 using UpdCommand.Helpers;
 using UpdCommand.Utility;
 
@@ -127,7 +128,7 @@ namespace UpdCommand.Command.DimContinue
                         dimPt = per.PickedPoint;
                     }
                     // The base is pushed in WCS so that every entry in the stack uses the same
-                    // coordinate system as the entries pushed at 191.
+                    // coordinate system as the entries pushed after each placement.
                     _dimNewIds.Push((dimEntId, dimPt.TransformBy(CoordConverter.UcsToWcs())));
                 }
 
@@ -166,9 +167,9 @@ namespace UpdCommand.Command.DimContinue
                                     dimRes = DrawAngDim(angDimRoot, dimPt, out dimNew, out point);
                                 break;
 
-                            case OrdinateDimension ordDimRot:
-                                if (CheckUcsAligned(ordDimRot))
-                                    dimRes = DrawOrdDim(ordDimRot, out dimNew, out point);
+                            case OrdinateDimension ordDimRoot:
+                                if (CheckUcsAligned(ordDimRoot))
+                                    dimRes = DrawOrdDim(ordDimRoot, out dimNew, out point);
                                 break;
                             default:
                                 WriteMessage(DCOResources.CM_M2);
@@ -223,10 +224,11 @@ namespace UpdCommand.Command.DimContinue
                                 tr.AddNewlyCreatedDBObject(dimNew, true, tr.CurrentSpace(OpenMode.ForWrite));
                                 _userOutput?.Appended(dimNew.ObjectId);
                                 // The new dimension becomes the base for the next pass. The jig
-                                // point is compared as WCS at 165, so it is pushed unchanged.
+                                // point is compared as WCS by the zero-length check above, so it
+                                // is pushed unchanged.
                                 _dimNewIds.Push((dimNew.ObjectId, point));
                                 // Also recorded in the drawing-wide history that the undo branch
-                                // reads back at 287.
+                                // reads back.
                                 Util.SetLastDimId((dimNew.ObjectId, point));
                                 var dimMeasurement = dimNew.Measurement;
                                 _isContinue = true;
@@ -242,18 +244,18 @@ namespace UpdCommand.Command.DimContinue
                                             // Scientific pattern with DIMDEC decimals. For
                                             // example, DIMDEC 3 gives "0.###E+00", so 12345.678
                                             // prints as 1.235E+04.
-                                            var string2 = "0.".PadRight(dimDec + 2, '#') + "E+00";
+                                            var expFormat = "0.".PadRight(dimDec + 2, '#') + "E+00";
                                             // Uses the exponent pattern only when the default
                                             // ToString of the raw value already uses exponent
                                             // notation, so very large or very small values stay
                                             // readable.
                                             WriteMessage(dimMeasurement.ToString().Contains(
                                                 "E")
-                                                ? string.Format(DCOResources.CM_DimensionText, Math.Round(dimMeasurement, dimDec).ToString(string2))
+                                                ? string.Format(DCOResources.CM_DimensionText, Math.Round(dimMeasurement, dimDec).ToString(expFormat))
                                                 : string.Format(DCOResources.CM_DimensionText, Math.Round(dimMeasurement, dimDec)));
                                             _userOutput?.AppendMessageDimensionText(dimMeasurement.ToString().Contains(
                                                 "E")
-                                                ? string.Format(DCOResources.CM_DimensionText, Math.Round(dimMeasurement, dimDec).ToString(string2))
+                                                ? string.Format(DCOResources.CM_DimensionText, Math.Round(dimMeasurement, dimDec).ToString(expFormat))
                                                 : string.Format(DCOResources.CM_DimensionText, Math.Round(dimMeasurement, dimDec)));
                                             break;
                                         }
@@ -324,8 +326,8 @@ namespace UpdCommand.Command.DimContinue
                                         break;
                                     //上一次標註
                                     case "U":
-                                        // Marks the undo so the zero-length check at 165 is
-                                        // skipped for the next placement from the restored base.
+                                        // Marks the undo so the zero-length check is skipped for
+                                        // the next placement from the restored base.
                                         _isUndo = true;
                                         // The bottom entry is the user's base dimension and must
                                         // never be erased. Undo works only when at least one
@@ -336,11 +338,11 @@ namespace UpdCommand.Command.DimContinue
                                             var objId = _dimNewIds.Pop().Item1;
                                             // Opened including erased objects, so an entry that is
                                             // already erased still yields an object here.
-                                            using (var dntToDel = tr.GetObject<DBObject>(objId, OpenMode.ForWrite, true, true))
+                                            using (var objToDel = tr.GetObject<DBObject>(objId, OpenMode.ForWrite, true, true))
                                             {
-                                                if (dntToDel != null)
+                                                if (objToDel != null)
                                                 {
-                                                    dntToDel.Erase();
+                                                    objToDel.Erase();
                                                 }
                                                 // Committing here keeps the erase, because the outer
                                                 // transaction is otherwise left uncommitted on this
@@ -353,14 +355,10 @@ namespace UpdCommand.Command.DimContinue
 
                                             if (entityHistory.Count > 0)
                                             {
-                                                var peek = entityHistory.Peek();
-                                                
-                                                var objId2 = peek.Item1;
                                                 // The drawing-wide history is popped only when its
                                                 // top entry is the dimension just erased. The ids
                                                 // are compared through their string form.
-                                                var isContinue3 = objId2.ToString().Equals(objId.ToString());
-                                                if (isContinue3)
+                                                if (entityHistory.Peek().Item1.ToString().Equals(objId.ToString()))
                                                 {
                                                     Util.RemoveCurrentLastDimId();
                                                     checkDb = Util.GetCurrentDatabaseKey(Util.Database(), Util.LastDimIds.Keys) as Database;
@@ -462,26 +460,22 @@ namespace UpdCommand.Command.DimContinue
 
         internal int GetDimAdec()
         {
-            var adec = SystemVariable.GetInt("DIMADEC");
-            return adec;
+            return SystemVariable.GetInt("DIMADEC");
         }
 
         internal int GetDimDec()
         {
-            var dec = SystemVariable.GetInt("DIMDEC");
-            return dec;
+            return SystemVariable.GetInt("DIMDEC");
         }
 
         internal Point3d GetLastPoint()
         {
-            var pt = SystemVariable.GetPoint3d("LASTPOINT");
-            return pt;
+            return SystemVariable.GetPoint3d("LASTPOINT");
         }
 
         internal double GetElevation()
         {
-            var elevation = SystemVariable.GetDouble("ELEVATION");
-            return elevation;
+            return SystemVariable.GetDouble("ELEVATION");
         }
 
         internal (ObjectId, Point3d) GetLastDim()
@@ -497,9 +491,7 @@ namespace UpdCommand.Command.DimContinue
         {
             ocsRot = MathEx.NormalizeAngle(ocsRot);
 
-            var horiAngle = ocsRot != 0 ? 2 * Math.PI - ocsRot : 0;
-
-            return horiAngle;
+            return ocsRot != 0 ? 2 * Math.PI - ocsRot : 0;
         }
 
         internal SelectionSet SelectImplied()
@@ -564,7 +556,7 @@ namespace UpdCommand.Command.DimContinue
 
                 // Lets the dimension text move freely without dragging the dimension line while
                 // the jig places it.
-                dim.Dimtmove = 1;
+                dim.Dimtmove = (int)DimFitTextMove.MoveTextAddLeader;
                 var jigger = new RotatedDimJig(dim)
                 {
                     Options = new JigPromptPointOptions
@@ -633,7 +625,7 @@ namespace UpdCommand.Command.DimContinue
                         dim.SetDimstyleData(dimstyleData);
                 }
 
-                dim.Dimtmove = 1;
+                dim.Dimtmove = (int)DimFitTextMove.MoveTextAddLeader;
                 var jigger = new RotatedDimJig(dim)
                 {
                     Options = new JigPromptPointOptions
@@ -699,7 +691,7 @@ namespace UpdCommand.Command.DimContinue
                         dim.SetDimstyleData(dimstyleData);
                 }
 
-                dim.Dimtmove = 1;
+                dim.Dimtmove = (int)DimFitTextMove.MoveTextAddLeader;
                 var jigger = new AngularDimJig(dim, true)
                 {
                     Options = new JigPromptPointOptions
@@ -866,7 +858,7 @@ namespace UpdCommand.Command.DimContinue
                         dim.SetDimstyleData(dimstyleData);
                 }
 
-                dim.Dimtmove = 1;
+                dim.Dimtmove = (int)DimFitTextMove.MoveTextAddLeader;
                 var jigger = new AngularDimJig(dim, false)
                 {
                     Options = new JigPromptPointOptions
@@ -909,7 +901,7 @@ namespace UpdCommand.Command.DimContinue
                 // Copying UsingXAxis and Origin makes every chained ordinate measure along the
                 // same axis from the same datum as the base.
                 dim2.UsingXAxis = clone.UsingXAxis;
-                dim2.Dimtmove = 1;
+                dim2.Dimtmove = (int)DimFitTextMove.MoveTextAddLeader;
                 dim2.Origin = clone.Origin;
                 dim2.HorizontalRotation = GetHorizontalRotation(rot);
                 dim2.Elevation = GetElevation();

@@ -28,8 +28,8 @@ namespace UpdCommand.Command.DimContinue
         {
             // Only the first output vector is used; the line runs from the dimension-line point
             // toward it, so the dragged dimension line stays on that line.
-            DimLinear.DimLinearCmd.GetNormalXy(rotDim, out Vector3d pt1, out Vector3d pt2);
-            _line1 = new Line3d(rotDim.DimLinePoint, pt1);
+            DimLinear.DimLinearCmd.GetNormalXy(rotDim, out var vecX, out _);
+            _line1 = new Line3d(rotDim.DimLinePoint, vecX);
 
             _rotDim = rotDim;
         }
@@ -73,7 +73,7 @@ namespace UpdCommand.Command.DimContinue
     /// </summary>
     internal class AngularDimJig : JigActions
     {
-        private readonly CircularArc3d _circular1;
+        private readonly CircularArc3d _circle;
         private readonly Point3d _xLinePoint;
         private readonly Point3AngularDimension _angDim;
         private readonly bool _isPointAng;
@@ -101,7 +101,7 @@ namespace UpdCommand.Command.DimContinue
 
             // The full circle through the original arc point fixes the arc radius; later updates
             // only choose where on this circle the arc point sits.
-            _circular1 = new CircularArc3d(angDim.CenterPoint, angDim.Normal, radius);
+            _circle = new CircularArc3d(angDim.CenterPoint, angDim.Normal, radius);
             _xLinePoint = angDim.XLine1Point;
             _angDim = angDim;
             _xLine1 = _angDim.XLine1Point;
@@ -152,7 +152,7 @@ namespace UpdCommand.Command.DimContinue
                 ? _vec2.RotateBy((Math.PI * 2.0 - _angle) / 3, _angDimDraw.Normal)
                 : _vec1.RotateBy(_angle / 3, _angDimDraw.Normal);
 
-            _ptOnCrv1 = _circular1.GetClosestPointTo(_angDimDraw.CenterPoint + _arcVec);
+            _ptOnCrv1 = _circle.GetClosestPointTo(_angDimDraw.CenterPoint + _arcVec);
 
             _angDimDraw.ArcPoint = _ptOnCrv1.Point;
         }
