@@ -191,7 +191,7 @@ namespace UpdCommand.Command.DimLinear
                     return hIdCollection;
                 }
 
-                void ChangeIdBelowSource(ObjectId id, ObjectId target)
+                void MoveIdAboveSource(ObjectId id, ObjectId target)
                 {
                     var idCol = new ObjectIdCollection();
                     idCol.Add(id);
@@ -209,7 +209,7 @@ namespace UpdCommand.Command.DimLinear
                                 TransactionHelper.CurrentSpace(trans, OpenMode.ForWrite));
 
                             hIdCollection.Add(highLine.Id);
-                            ChangeIdBelowSource(highLine.Id, line.Id);
+                            MoveIdAboveSource(highLine.Id, line.Id);
                         }
                         continue;
                     }
@@ -230,7 +230,7 @@ namespace UpdCommand.Command.DimLinear
                                 TransactionHelper.CurrentSpace(trans, OpenMode.ForWrite));
 
                             hIdCollection.Add(hLine.Id);
-                            ChangeIdBelowSource(hLine.Id, pl.Id);
+                            MoveIdAboveSource(hLine.Id, pl.Id);
                         }
                         continue;
                     }
@@ -254,7 +254,7 @@ namespace UpdCommand.Command.DimLinear
                                 TransactionHelper.CurrentSpace(trans, OpenMode.ForWrite));
 
                             hIdCollection.Add(hLine.Id);
-                            ChangeIdBelowSource(hLine.Id, rotDim.Id);
+                            MoveIdAboveSource(hLine.Id, rotDim.Id);
                         }
                         if (extLine2 != null)
                         {
@@ -270,7 +270,7 @@ namespace UpdCommand.Command.DimLinear
                                 TransactionHelper.CurrentSpace(trans, OpenMode.ForWrite));
 
                             hIdCollection.Add(hLine.Id);
-                            ChangeIdBelowSource(hLine.Id, rotDim.Id);
+                            MoveIdAboveSource(hLine.Id, rotDim.Id);
                         }
                     }
                 }
@@ -351,16 +351,16 @@ namespace UpdCommand.Command.DimLinear
                                         // decimal points. Without a decimal, the first integer is
                                         // used, or an empty string if none is found.
                                         var measureStr = rotDim0.FormatMeasurement(rotDim0.Measurement, "<>");
-                                        var reggex = new Regex(@"([0-9]+([.,])[0-9]+)");
-                                        if (reggex.IsMatch(measureStr))
+                                        var regex = new Regex(@"([0-9]+([.,])[0-9]+)");
+                                        if (regex.IsMatch(measureStr))
                                         {
-                                            measureStr = reggex.Match(measureStr).Value;
+                                            measureStr = regex.Match(measureStr).Value;
                                             measureStr = measureStr.Replace(',', '.');
                                         }
                                         else
                                         {
-                                            reggex = new Regex(@"([0-9]+)");
-                                            measureStr = reggex.Match(measureStr).Value;
+                                            regex = new Regex(@"([0-9]+)");
+                                            measureStr = regex.Match(measureStr).Value;
                                         }
                                         var prso4 = new PromptStringOptions("\n" + DimLinearRes.UI_P4)
                                         {
@@ -371,18 +371,18 @@ namespace UpdCommand.Command.DimLinear
                                         var isSkip = false;
                                         // An empty reply sets isSkip, which stores empty dimension
                                         // text instead of the default.
-                                        void x(object sender, PromptStringResultEventArgs e)
+                                        void OnPromptedForString(object sender, PromptStringResultEventArgs e)
                                         {
                                             if (string.IsNullOrEmpty(e.Result.StringResult))
                                             {
                                                 isSkip = true;
                                             }
                                         }
-                                        Util.Editor().PromptedForString += x;
+                                        Util.Editor().PromptedForString += OnPromptedForString;
                                         var prr4 = _userInput.GetString(prso4);
                                         // The handler is detached right after the prompt so that
                                         // later prompts do not set isSkip.
-                                        Util.Editor().PromptedForString -= x;
+                                        Util.Editor().PromptedForString -= OnPromptedForString;
                                         if (prr4.Status == PromptStatus.OK)
                                         {
                                             rotDim0.DimensionText = !isSkip ? prr4.StringResult : "";
@@ -547,14 +547,14 @@ namespace UpdCommand.Command.DimLinear
                     {
                         if (nearest.IsCircle)
                         {
-                            if (nearest.Curve3d is CircularArc3d _cir)
+                            if (nearest.Curve3d is CircularArc3d cir)
                             {
-                                var center = _cir.Center.TransformBy(CoordConverter.WcsToUcs());
+                                var center = cir.Center.TransformBy(CoordConverter.WcsToUcs());
                                 var elevation = SystemVariable.GetDouble("ELEVATION");
                                 // For a circle the center is taken in UCS and set to the current
                                 // ELEVATION. XLinePointsCircle then derives both extension points
                                 // from the radius.
-                                xLinePoints = new XLinePointsCircle(new Point3d(center.X, center.Y, elevation), _cir.Radius);
+                                xLinePoints = new XLinePointsCircle(new Point3d(center.X, center.Y, elevation), cir.Radius);
                                 return (ProcessFlag.Finished, true);
                             }
                         }
@@ -614,16 +614,16 @@ namespace UpdCommand.Command.DimLinear
             xLinePoints.Point2 = new Point3d(pointOri2.X, pointOri2.Y, elevation);
             _extElevLines.Item1 = new LineSegment3d(pointOri1, xLinePoints.Point1);
             _extElevLines.Item2 = new LineSegment3d(pointOri2, xLinePoints.Point2);
-            var liner = new LineSegment3d(xLinePoints.Point1, xLinePoints.Point2);
-            liner.TransformBy(CoordConverter.UcsToWcs());
-            var midP = liner.MidPoint;
-            var rotate90Line = new LineSegment3d(liner.StartPoint, liner.EndPoint);
+            var measuredLine = new LineSegment3d(xLinePoints.Point1, xLinePoints.Point2);
+            measuredLine.TransformBy(CoordConverter.UcsToWcs());
+            var midP = measuredLine.MidPoint;
+            var rotate90Line = new LineSegment3d(measuredLine.StartPoint, measuredLine.EndPoint);
             // The perpendicular to the measured segment is added as primary along with the segment
             // itself.
             rotate90Line.TransformBy(Matrix3d.Rotation(Math.PI / 2, CoordConverter.UcsZAxis(), midP));
             
             AddAngDepends(rotate90Line, true);
-            AddAngDepends(liner, true);
+            AddAngDepends(measuredLine, true);
 
             // The UCS X and Y directions through the midpoint are always available as non-primary
             // references. This way horizontal and vertical snapping works even with no nearby
@@ -713,9 +713,9 @@ namespace UpdCommand.Command.DimLinear
                 });
                 // A tiny crossing window around the point selects only entities passing through
                 // that point. Candidates are filtered again with CheckIfPointOnCurve.
-                var title = new Point3d(pickPointU.X - MathEx.EpsValue, pickPointU.Y - MathEx.EpsValue, pickPointU.Z);
-                var point = new Point3d(pickPointU.X + MathEx.EpsValue, pickPointU.Y + MathEx.EpsValue, pickPointU.Z);
-                var res1 = Util.Editor().SelectCrossingWindow(title, point, ftr);
+                var corner1 = new Point3d(pickPointU.X - MathEx.EpsValue, pickPointU.Y - MathEx.EpsValue, pickPointU.Z);
+                var corner2 = new Point3d(pickPointU.X + MathEx.EpsValue, pickPointU.Y + MathEx.EpsValue, pickPointU.Z);
+                var res1 = Util.Editor().SelectCrossingWindow(corner1, corner2, ftr);
                 if (res1.Status != PromptStatus.OK)
                 {
                     return;
@@ -902,9 +902,9 @@ namespace UpdCommand.Command.DimLinear
             };
             dimension.SetDatabaseDefaults();
             dimension.DimensionStyle = db.GetDimensionStyleChildId(RXObject.GetClass(dimension.GetType()), db.Dimstyle);
-            using (var dimstyleTbreco = db.GetDimensionStyleChildData(RXObject.GetClass(dimension.GetType())))
+            using (var dimstyleData = db.GetDimensionStyleChildData(RXObject.GetClass(dimension.GetType())))
             {
-                dimension.SetDimstyleData(dimstyleTbreco);
+                dimension.SetDimstyleData(dimstyleData);
             }
 
             var dimLayer = SystemVariable.GetString("DIMLAYER");
@@ -1013,9 +1013,9 @@ namespace UpdCommand.Command.DimLinear
             else
             {
                 dimension.DimensionStyle = db.GetDimensionStyleChildId(RXObject.GetClass(dimension.GetType()), db.Dimstyle);
-                using (var dimstyleTbreco = db.GetDimensionStyleChildData(RXObject.GetClass(dimension.GetType())))
+                using (var dimstyleData = db.GetDimensionStyleChildData(RXObject.GetClass(dimension.GetType())))
                 {
-                    dimension.SetDimstyleData(dimstyleTbreco);
+                    dimension.SetDimstyleData(dimstyleData);
                 }
             }
 
@@ -1052,8 +1052,7 @@ namespace UpdCommand.Command.DimLinear
         
         internal bool CheckIfPointOnCurve(Curve line, Point3d pt)
         {
-            var ptW = pt;
-            return MathEx.IsZero(line.GetClosestPointTo(ptW, false).DistanceTo(ptW));
+            return MathEx.IsZero(line.GetClosestPointTo(pt, false).DistanceTo(pt));
         }
 
         private Curve3d GetCurve3d(Entity entity)
@@ -1902,7 +1901,7 @@ namespace UpdCommand.Command.DimLinear
 
         internal interface IDimLinearNotify:  INotifyId
         {
-            void AppendCm(string cM);
+            void AppendCm(string message);
         }
     }
 }
