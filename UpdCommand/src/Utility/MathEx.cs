@@ -380,9 +380,9 @@ namespace UpdCommand.Utility
             Plane plane = new Plane(Point3d.Origin, vector);
             // Both centers are measured along circle's normal. Tangents are only built for
             // coplanar circles with parallel normals; otherwise a plain Exception is thrown.
-            double z = circle.Center.TransformBy(Matrix3d.WorldToPlane(plane)).Z;
-            double num = other.Center.TransformBy(Matrix3d.WorldToPlane(plane)).Z;
-            if (!vector.IsParallelTo(other.Normal) || !IsEqual(z, num))
+            double circleZ = circle.Center.TransformBy(Matrix3d.WorldToPlane(plane)).Z;
+            double otherZ = other.Center.TransformBy(Matrix3d.WorldToPlane(plane)).Z;
+            if (!vector.IsParallelTo(other.Normal) || !IsEqual(circleZ, otherZ))
             {
                 throw new Exception();
             }
@@ -427,9 +427,7 @@ namespace UpdCommand.Utility
                     // The larger circle is made the reference so that the difference radius below
                     // is positive. reverse restores the caller's start/end order at the end.
                     reverse = true;
-                    CircularArc3d circularArc3d = circle;
-                    circle = other;
-                    other = circularArc3d;
+                    (circle, other) = (other, circle);
                 }
 
                 Center = circle.Center;//target原点
@@ -438,9 +436,9 @@ namespace UpdCommand.Utility
                 // External tangents: the tangent directions from the larger center are where the
                 // circle of radius r1 - r2 meets the circle on the center segment as diameter
                 // (Thales), giving a right angle at the touch point.
-                CircularArc3d Len = new CircularArc3d(circle.Center, vector, circle.Radius - other.Radius); // 基準円と半斤の差
-                CircularArc3d MidLen = new CircularArc3d(((Center + v / 2.0)), vector, ((distance / 2.0)));//基準半故距離の半分
-                Point3d[] intersect = Len.IntersectWith(MidLen);//交差規定
+                CircularArc3d diffCircle = new CircularArc3d(circle.Center, vector, circle.Radius - other.Radius); // 基準円と半斤の差
+                CircularArc3d midCircle = new CircularArc3d(((Center + v / 2.0)), vector, ((distance / 2.0)));//基準半故距離の半分
+                Point3d[] intersect = diffCircle.IntersectWith(midCircle);//交差規定
 
                 if (intersect != null)
                 {
@@ -463,10 +461,10 @@ namespace UpdCommand.Utility
             {
                 // The ratio is r1/(r1+r2)/2. Scaling v by it gives the midpoint between circle's
                 // center and the internal similarity centre, and the circle through both of them.
-                double num2 = circle.Radius / ((circle.Radius + other.Radius)) / 2.0;
+                double ratio = circle.Radius / ((circle.Radius + other.Radius)) / 2.0;
 
-                CircularArc3d Len = new CircularArc3d(((Center + v * num2)), vector, ((distance * num2)));
-                Point3d[] intersect = circle.IntersectWith(Len);
+                CircularArc3d touchCircle = new CircularArc3d(((Center + v * ratio)), vector, ((distance * ratio)));
+                Point3d[] intersect = circle.IntersectWith(touchCircle);
 
                 if (intersect != null)
                 {
