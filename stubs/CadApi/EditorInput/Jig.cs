@@ -90,10 +90,6 @@ namespace Itjp.Ijcad.EditorInput
         public JigPromptDistanceOptions() : base("")
         {
         }
-
-        public JigPromptDistanceOptions(string message) : base(message)
-        {
-        }
     }
 
     public class JigPromptAngleOptions : JigPromptOptions
@@ -101,19 +97,11 @@ namespace Itjp.Ijcad.EditorInput
         public JigPromptAngleOptions() : base("")
         {
         }
-
-        public JigPromptAngleOptions(string message) : base(message)
-        {
-        }
     }
 
     public class JigPromptStringOptions : JigPromptOptions
     {
         public JigPromptStringOptions() : base("")
-        {
-        }
-
-        public JigPromptStringOptions(string message) : base(message)
         {
         }
     }
