@@ -5,6 +5,7 @@ using System.Collections;
 using System.Collections.Generic;
 using Itjp.Ijcad.DatabaseServices;
 using Itjp.Ijcad.Geometry;
+using Itjp.Ijcad.Runtime;
 
 namespace Itjp.Ijcad.EditorInput
 {
@@ -137,7 +138,7 @@ namespace Itjp.Ijcad.EditorInput
 
         public bool UseAngleBase { get; set; }
 
-        internal override string DefaultText => UseDefaultValue ? Editor.Format(DefaultValue * 180 / Math.PI) : null;
+        internal override string DefaultText => UseDefaultValue ? Converter.AngleToString(DefaultValue) : null;
     }
 
     public class PromptIntegerOptions : PromptNumericalOptions
